@@ -417,4 +417,152 @@ namespace Keepsake.Launcher {
             File.WriteAllText(path, updated, new UTF8Encoding(false));
         }
     }
+
+    // Prism Launcher, the other way to start the game. SellaVan gets its own
+    // instances there, one a game window ("slot"): slot 1 is the profile id,
+    // slots 2 to 4 add their number. Every instance plays out of the game
+    // folder, through directory junctions, so all windows share the mods and
+    // settings this launcher keeps up to date.
+    internal static class Prism
+    {
+        const int Slots = 4;
+
+        public static string Exe
+        {
+            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "PrismLauncher", "prismlauncher.exe"); }
+        }
+
+        public static bool Installed { get { return File.Exists(Exe); } }
+
+        static string Dir
+        {
+            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PrismLauncher"); }
+        }
+
+        static string InstanceId(int slot) { return slot == 1 ? Setup.ProfileId : Setup.ProfileId + "-" + slot; }
+        static string InstanceDir(int slot) { return Path.Combine(Dir, "instances", InstanceId(slot)); }
+        static string GameFolder(int slot) { return Path.Combine(InstanceDir(slot), ".minecraft"); }
+
+        public static void WriteInstance(string minecraft, string loader, int memoryGb, string joinServer, Action<string> log)
+        {
+            var dir = InstanceDir(1);
+            Directory.CreateDirectory(dir);
+            var cfg = Path.Combine(dir, "instance.cfg");
+            // A null value removes the line, so no old server address is left behind.
+            Config(cfg, cfg, new Dictionary<string, string>
+            {
+                { "InstanceType", "OneSix" }, { "name", "SellaVan" },
+                { "OverrideMemory", "true" }, { "MaxMemAlloc", (memoryGb * 1024).ToString() },
+                { "JoinServerOnLaunch", joinServer != null ? "true" : "false" }, { "JoinServerOnLaunchAddress", joinServer }
+            });
+            var pack = new Dictionary<string, object>
+            {
+                { "components", new[]
+                    {
+                        new Dictionary<string, object> { { "uid", "net.minecraft" }, { "version", minecraft } },
+                        new Dictionary<string, object> { { "uid", "net.fabricmc.fabric-loader" }, { "version", loader } }
+                    } },
+                { "formatVersion", 1 }
+            };
+            File.WriteAllText(Path.Combine(dir, "mmc-pack.json"), new JavaScriptSerializer().Serialize(pack), new UTF8Encoding(false));
+            Junction(GameFolder(1), Setup.GameDir);
+            log("Prism Launcher instance ready: Minecraft " + minecraft + ", Fabric " + loader + ", " + memoryGb + " GB.");
+        }
+
+        // Writes the given keys under [General] and keeps every other line as
+        // Prism left it.
+        static void Config(string from, string to, Dictionary<string, string> values)
+        {
+            var lines = File.Exists(from) ? File.ReadAllLines(from).ToList() : new List<string>();
+            lines.RemoveAll(l => values.Keys.Any(k => l.StartsWith(k + "=")));
+            var at = lines.IndexOf("[General]");
+            if (at < 0) lines.Insert(at = 0, "[General]");
+            lines.InsertRange(at + 1, values.Where(kv => kv.Value != null).Select(kv => kv.Key + "=" + kv.Value));
+            File.WriteAllLines(to, lines);
+        }
+
+        // A directory junction, made by cmd the way Windows makes them, and
+        // only when nothing is there yet.
+        static void Junction(string link, string target)
+        {
+            if (Directory.Exists(link) || File.Exists(link)) return;
+            Directory.CreateDirectory(target);
+            var start = new System.Diagnostics.ProcessStartInfo("cmd.exe", "/c mklink /J \"" + link + "\" \"" + target + "\"") { UseShellExecute = false, CreateNoWindow = true };
+            using (var p = System.Diagnostics.Process.Start(start))
+            {
+                p.WaitForExit();
+                if (p.ExitCode != 0) throw new IOException("Could not link " + link + " to " + target + ".");
+            }
+        }
+
+        // The profile names of Prism's accounts, in its order; latest is the
+        // active one, else the last listed.
+        public static List<string> Accounts(out string latest)
+        {
+            latest = null;
+            var names = new List<string>();
+            try
+            {
+                var doc = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(Dir, "accounts.json")));
+                foreach (var account in ((System.Collections.ArrayList)doc["accounts"]).OfType<Dictionary<string, object>>())
+                {
+                    object profile, name, active;
+                    if (!account.TryGetValue("profile", out profile) || !(profile is Dictionary<string, object>)
+                        || !((Dictionary<string, object>)profile).TryGetValue("name", out name) || name == null) continue;
+                    names.Add(Convert.ToString(name));
+                    if (account.TryGetValue("active", out active) && Convert.ToBoolean(active)) latest = names.Last();
+                }
+            }
+            catch (Exception) { latest = null; return new List<string>(); }
+            if (latest == null) latest = names.LastOrDefault();
+            return names;
+        }
+
+        // A slot is open while its game holds logs/latest.log open, so the
+        // file cannot be opened here with no sharing.
+        public static List<int> RunningSlots()
+        {
+            var open = new List<int>();
+            for (var slot = 1; slot <= Slots; slot++)
+            {
+                var file = Path.Combine(GameFolder(slot), "logs", "latest.log");
+                if (!File.Exists(file)) continue;
+                try { using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None)) { } }
+                catch (IOException) { open.Add(slot); }
+                catch (UnauthorizedAccessException) { }
+            }
+            return open;
+        }
+
+        public static int FreeSlot()
+        {
+            var open = RunningSlots();
+            for (var slot = 1; slot <= Slots; slot++) if (!open.Contains(slot)) return slot;
+            return -1;
+        }
+
+        // Slots 2 to 4 copy slot 1's instance and get a game folder of their
+        // own: the mods, configs and shaders are the game folder's, options
+        // and the server list are copies, and the logs are their own.
+        public static void PrepareSlot(int slot, Action<string> log)
+        {
+            if (slot == 1) return;
+            var dir = InstanceDir(slot);
+            var game = GameFolder(slot);
+            Directory.CreateDirectory(game);
+            Config(Path.Combine(InstanceDir(1), "instance.cfg"), Path.Combine(dir, "instance.cfg"), new Dictionary<string, string> { { "name", "SellaVan " + slot } });
+            File.Copy(Path.Combine(InstanceDir(1), "mmc-pack.json"), Path.Combine(dir, "mmc-pack.json"), true);
+            foreach (var shared in new[] { "mods", "config", "shaderpacks" })
+                Junction(Path.Combine(game, shared), Path.Combine(Setup.GameDir, shared));
+            foreach (var copy in new[] { "options.txt", "servers.dat" })
+                if (File.Exists(Path.Combine(Setup.GameDir, copy))) File.Copy(Path.Combine(Setup.GameDir, copy), Path.Combine(game, copy), true);
+            log("Prism Launcher game window " + slot + " ready.");
+        }
+
+        public static void Launch(string account, int slot = 1)
+        {
+            var args = "--launch " + InstanceId(slot) + (string.IsNullOrEmpty(account) ? "" : " --profile \"" + account + "\"");
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Exe, args) { UseShellExecute = false });
+        }
+    }
 }

@@ -35,6 +35,17 @@ namespace Keepsake.Launcher {
         ModsPage mods;
         readonly MusicPlayer music = new MusicPlayer();
 
+        /// <summary>
+        /// The first argument names the tab to open on, so "SellaVan.exe mods" opens the Mods tab.
+        /// </summary>
+        [STAThread]
+        static void Main(string[] args) {
+            var app = new Application();
+            var window = new LauncherWindow();
+            if (args.Length > 0) window.SelectTab(args[0]);
+            app.Run(window);
+        }
+
         public LauncherWindow() {
             Title = "SellaVan";
             Width = 1100;
@@ -63,6 +74,7 @@ namespace Keepsake.Launcher {
             };
             Get<Button>("Minimize").Click += delegate { WindowState = WindowState.Minimized; };
             Get<Button>("Close").Click += delegate { Close(); };
+            Closed += delegate { music.Stop(); };
             Get<Button>("Store").Click += delegate { Open(manifest.StoreUrl); };
             Get<Button>("Discord").Click += delegate { Open(manifest.DiscordUrl); };
 
