@@ -526,10 +526,7 @@ namespace Keepsake.Launcher {
             for (var slot = 1; slot <= Slots; slot++)
             {
                 var file = Path.Combine(GameFolder(slot), "logs", "latest.log");
-                if (!File.Exists(file)) continue;
-                try { using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None)) { } }
-                catch (IOException) { open.Add(slot); }
-                catch (UnauthorizedAccessException) { }
+                if (File.Exists(file) && Setup.HeldOpen(file)) open.Add(slot);
             }
             return open;
         }

@@ -554,14 +554,19 @@ namespace Keepsake.Launcher
         {
             var modsDir = Path.Combine(GameDir, "mods");
             if (!Directory.Exists(modsDir)) return false;
+            // With no client jar, it reports false.
             foreach (var file in Directory.GetFiles(modsDir, "keepsake-client-*.jar"))
-            {
-                // An exclusive open fails with IOException while another process holds the jar. An
-                // access error does not count as running. With no client jar, it reports false.
-                try { using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None)) { } }
-                catch (IOException) { return true; }
-                catch (UnauthorizedAccessException) { }
-            }
+                if (HeldOpen(file)) return true;
+            return false;
+        }
+
+        // An exclusive open fails with IOException while another process holds the file. An
+        // access error does not count as held.
+        public static bool HeldOpen(string file)
+        {
+            try { using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None)) { } }
+            catch (IOException) { return true; }
+            catch (UnauthorizedAccessException) { }
             return false;
         }
 
