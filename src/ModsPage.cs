@@ -281,8 +281,9 @@ namespace Keepsake.Launcher {
                 if (interactive) await RefreshInstalled(false);
                 return true;
             }
-            // OK (no set to disable) counts as continue without changing anything.
-            return answer2 == MessageBoxResult.No || answer2 == MessageBoxResult.OK;
+            // No cancels the launch. OK (no set to disable) counts as continue without changing
+            // anything.
+            return answer2 == MessageBoxResult.OK;
         }
 
         /// <summary>
