@@ -303,9 +303,10 @@ namespace Keepsake.Launcher
             try
             {
                 var name = new string(Path.GetFileName(new Uri(url).AbsolutePath).Where(c => char.IsLetterOrDigit(c) || c == '.' || c == '-' || c == '_').ToArray());
-                // A URL whose path doesn't give a clean .mp3 name is stored under a name made from
-                // the URL's hash.
-                if (!name.EndsWith(".mp3")) { name = Math.Abs(url.GetHashCode()) + ".mp3"; }
+                // The name starts with the URL's hash, so tracks whose URLs end in the same file
+                // name don't share a file. A URL whose path doesn't give a clean .mp3 name is
+                // stored under the hash alone.
+                name = Math.Abs(url.GetHashCode()) + (name.EndsWith(".mp3") ? "-" + name : ".mp3");
                 lock (FileLock(name))
                 {
                     Directory.CreateDirectory(CacheDir);
