@@ -359,6 +359,8 @@ namespace Keepsake.Launcher
         {
             media.Stop();
             media.Close();
+            // Closed, so Play opens the track again instead of resuming it.
+            opened = null;
             Playing = false;
         }
 
