@@ -265,6 +265,13 @@ namespace Keepsake.Launcher
                 string dest = Path.Combine(staging, mod.UpdateFile);
                 log("Downloading " + mod.UpdateFile + "...");
                 Net.Download(mod.UpdateUrl, dest, mod.UpdateSha1);
+                // As in Install, a new build can ship a blocked mod id, so every mod inside it is
+                // checked.
+                foreach (var fresh in FabricMods.ReadJar(dest))
+                {
+                    string refused = Blocked(fresh.Id);
+                    if (refused != null) { result.Problems.Add(refused); return result; }
+                }
                 var after = FabricMods.ReadFolder(ModsDir, null);
                 after.RemoveAll(x => x.File.Equals(mod.File, StringComparison.OrdinalIgnoreCase));
                 after.AddRange(FabricMods.ReadFolder(staging, null));
