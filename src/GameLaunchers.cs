@@ -59,12 +59,12 @@ namespace Keepsake.Launcher {
             // JavaScriptSerializer gives JSON arrays as ArrayList, and provides is read only in
             // that form.
             if (meta.TryGetValue("provides", out provides) && provides is System.Collections.ArrayList)
-                mod.Provides = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.Cast<object>((System.Collections.ArrayList)provides), o => Convert.ToString(o)));
+                mod.Provides = ((System.Collections.ArrayList)provides).Cast<object>().Select(o => Convert.ToString(o)).ToList();
             found.Add(mod);
             object jars;
             if (meta.TryGetValue("jars", out jars) && jars is System.Collections.ArrayList)
             {
-                foreach (var nestedMeta in System.Linq.Enumerable.OfType<Dictionary<string, object>>((System.Collections.ArrayList)jars))
+                foreach (var nestedMeta in ((System.Collections.ArrayList)jars).OfType<Dictionary<string, object>>())
                 {
                     // Nested jars keep the outer file name, so problems name the jar the player
                     // can see. Deeper nesting is followed by the recursion.
@@ -141,17 +141,17 @@ namespace Keepsake.Launcher {
             {
                 foreach (var dep in mod.Depends)
                 {
-                    var have_now = version(dep.Key);
-                    if (have_now == null) problems.Add(new Problem { File = mod.File, Message = mod.Name + " needs " + dep.Key + " " + Describe(dep.Value) + ", which is not installed." });
-                    else if (!Matches(have_now, dep.Value)) problems.Add(new Problem { File = mod.File, Message = mod.Name + " needs " + dep.Key + " " + Describe(dep.Value) + " but " + have_now + " is installed." });
+                    var haveNow = version(dep.Key);
+                    if (haveNow == null) problems.Add(new Problem { File = mod.File, Message = mod.Name + " needs " + dep.Key + " " + Describe(dep.Value) + ", which is not installed." });
+                    else if (!Matches(haveNow, dep.Value)) problems.Add(new Problem { File = mod.File, Message = mod.Name + " needs " + dep.Key + " " + Describe(dep.Value) + " but " + haveNow + " is installed." });
                 }
                 foreach (var b in mod.Breaks)
                 {
-                    var have_now = version(b.Key);
+                    var haveNow = version(b.Key);
                     // A mod that lists its own id under breaks is not reported against itself.
-                    if (have_now == null || !Matches(have_now, b.Value) || string.Equals(b.Key, mod.Id, StringComparison.OrdinalIgnoreCase)) continue;
-                    Mod other; var other_file = have.TryGetValue(b.Key, out other) ? other.File : null;
-                    problems.Add(new Problem { File = mod.File, Other = other_file, Message = mod.Name + " does not work with " + b.Key + " " + have_now + "." });
+                    if (haveNow == null || !Matches(haveNow, b.Value) || string.Equals(b.Key, mod.Id, StringComparison.OrdinalIgnoreCase)) continue;
+                    Mod other; var otherFile = have.TryGetValue(b.Key, out other) ? other.File : null;
+                    problems.Add(new Problem { File = mod.File, Other = otherFile, Message = mod.Name + " does not work with " + b.Key + " " + haveNow + "." });
                 }
             }
             return problems;
@@ -160,7 +160,7 @@ namespace Keepsake.Launcher {
         private static string Describe(object predicate)
         {
             var list = predicate as System.Collections.ArrayList;
-            return list == null ? Convert.ToString(predicate) : string.Join(" or ", System.Linq.Enumerable.Select<object, string>(System.Linq.Enumerable.Cast<object>(list), Convert.ToString));
+            return list == null ? Convert.ToString(predicate) : string.Join(" or ", list.Cast<object>().Select<object, string>(Convert.ToString));
         }
 
         // Whether a version is in a Fabric predicate such as ">=0.16.14 <1.0.0" or "~1.2".
@@ -169,7 +169,7 @@ namespace Keepsake.Launcher {
             var list = predicate as System.Collections.ArrayList;
             // A list means any one of its predicates may match, and an empty list matches every
             // version.
-            if (list != null) return list.Count == 0 || System.Linq.Enumerable.Cast<object>(list).Any(p => Matches(version, p));
+            if (list != null) return list.Count == 0 || list.Cast<object>().Any(p => Matches(version, p));
             var text = Convert.ToString(predicate).Trim();
             if (text.Length == 0) return true;
             // Space-separated parts must all hold, so ">=0.16.14 <1.0.0" accepts 0.16.14 but not
@@ -229,7 +229,7 @@ namespace Keepsake.Launcher {
                 long n;
                 // Only leading digits count and a part without any becomes 0, so "1.2.3-beta+7"
                 // gives [1, 2, 3] and "4rc" gives 4.
-                values.Add(long.TryParse(new string(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.TakeWhile(p, char.IsDigit))), out n) ? n : 0);
+                values.Add(long.TryParse(new string(p.TakeWhile(char.IsDigit).ToArray()), out n) ? n : 0);
             }
             return values.ToArray();
         }
