@@ -183,9 +183,9 @@ namespace Keepsake.Launcher {
 
         public async Task RefreshInstalled(bool checkUpdates) {
             var store = Store();
-            var @managed = Setup.ManagedFiles();
+            var managed = Setup.ManagedFiles();
             var mods = await Task.Run(() => {
-                var list = store.ListInstalled(@managed);
+                var list = store.ListInstalled(managed);
                 // A failed update lookup is ignored so the installed list still shows, just
                 // without update marks.
                 if (checkUpdates) { try { store.FindUpdates(list); } catch (Exception) { } }
@@ -221,8 +221,7 @@ namespace Keepsake.Launcher {
             string sub = mod.Version ?? "";
             if (mod.UpdateUrl != null) sub += "  ·  update available";
             if (mod.Disabled) sub += "  ·  off";
-            var note = new TextBlock { Text = sub, FontSize = 11, Foreground = B(mod.UpdateUrl != null ? "#FFE88C" : "#8A8FB8") };
-            text.Children.Add(note);
+            text.Children.Add(new TextBlock { Text = sub, FontSize = 11, Foreground = B(mod.UpdateUrl != null ? "#FFE88C" : "#8A8FB8") });
             row.Children.Add(text);
             return row;
         }
@@ -264,17 +263,17 @@ namespace Keepsake.Launcher {
             // the success message.
             if (problems.Count == 0) { status.Text = (notes.Count > 0 ? string.Join(" ", notes) + " " : "") + "All mods are compatible."; if (interactive) await RefreshInstalled(false); return true; }
             // Only the ones the player can act on.
-            var @managed = new HashSet<string>(Setup.ManagedFiles(), StringComparer.OrdinalIgnoreCase);
+            var managed = new HashSet<string>(Setup.ManagedFiles(), StringComparer.OrdinalIgnoreCase);
             // Each problem names up to two files. Both are offered for switching off unless null
             // or managed by the launcher (compared case-insensitively), and each file appears once
             // even if it is in several problems.
-            var culprits = problems.SelectMany(p => new[] { p.File, p.Other }).Where(f => f != null && !@managed.Contains(f)).Distinct().ToList();
+            var culprits = problems.SelectMany(p => new[] { p.File, p.Other }).Where(f => f != null && !managed.Contains(f)).Distinct().ToList();
             string message = "These mods would stop Minecraft from starting:\n\n- " + string.Join("\n- ", problems.Select(p => p.Message).Distinct());
             message += culprits.Count > 0 ? "\n\nSwitch off " + string.Join(", ", culprits) + " and continue?" : "";
             // Yes/No is offered only when there is something to switch off. Otherwise the box has
             // just OK, which still lets the launch continue.
-            var answer2 = MessageBox.Show(Window.GetWindow(root), message, "Compatibility check", culprits.Count > 0 ? MessageBoxButton.YesNo : MessageBoxButton.OK, MessageBoxImage.Warning);
-            if (answer2 == MessageBoxResult.Yes) {
+            var answer = MessageBox.Show(Window.GetWindow(root), message, "Compatibility check", culprits.Count > 0 ? MessageBoxButton.YesNo : MessageBoxButton.OK, MessageBoxImage.Warning);
+            if (answer == MessageBoxResult.Yes) {
                 foreach (string f in culprits) ModStore.SetDisabled(f, true);
                 Log.Write("Switched off after the check: " + string.Join(", ", culprits));
                 status.Text = "Switched off " + string.Join(", ", culprits) + ".";
@@ -283,7 +282,7 @@ namespace Keepsake.Launcher {
             }
             // No cancels the launch. OK (no set to disable) counts as continue without changing
             // anything.
-            return answer2 == MessageBoxResult.OK;
+            return answer == MessageBoxResult.OK;
         }
 
         /// <summary>
