@@ -93,7 +93,7 @@ namespace Keepsake.Launcher {
             WireSettings();
             BuildGuide();
             ShowNews();
-            Get<Button>("PlayButton").Click += new RoutedEventHandler(this.OnPlay);
+            Get<Button>("PlayButton").Click += OnPlay;
             // Timers and news start with the default Manifest, and the real one is then loaded off
             // the UI thread. RefreshStatus and ShowRunning read the manifest field on every tick,
             // so they pick up the loaded one on their next run. ShowNews is called again to
@@ -179,7 +179,7 @@ namespace Keepsake.Launcher {
         static void Open(string url) {
             if (string.IsNullOrEmpty(url)) return;
             try {
-                System.Diagnostics.Process.Start(url);
+                Process.Start(url);
             } catch (Exception ex) {
                 Log.Write("Could not open " + url + ": " + ex.Message);
             }
@@ -440,7 +440,7 @@ namespace Keepsake.Launcher {
             }
         }
 
-        static System.Windows.Media.SolidColorBrush Brush(string hex) {
+        static SolidColorBrush Brush(string hex) {
             var b = new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
             b.Freeze();
             return b;
@@ -713,7 +713,7 @@ namespace Keepsake.Launcher {
                 delegate(int p) { Dispatcher.BeginInvoke(new Action(delegate { SetProgress(p); })); });
 
             try {
-                await Task.Run(new Action(setup.Run));
+                await Task.Run(setup.Run);
 
                 SetStatus("Checking your mods...");
                 // A failed mod check stops the launch. The finally block still resets the button.
