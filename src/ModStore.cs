@@ -84,11 +84,11 @@ namespace Keepsake.Launcher
             string arr = "[" + string.Join(",", ids.Select(s => "\"" + s + "\"")) + "]";
             var projects = json.Deserialize<System.Collections.ArrayList>(Net.GetString(Api + "projects?ids=" + Uri.EscapeDataString(arr), 15000));
             // Answers are matched back to the request by slug, ignoring case.
-            var byAny = projects.OfType<Dictionary<string, object>>().ToDictionary(p => S(p, "slug"), p => p, StringComparer.OrdinalIgnoreCase);
+            var bySlug = projects.OfType<Dictionary<string, object>>().ToDictionary(p => S(p, "slug"), p => p, StringComparer.OrdinalIgnoreCase);
             var result = new List<Project>();
             foreach (string id in ids)
             {
-                if (!byAny.TryGetValue(id, out var h)) continue;
+                if (!bySlug.TryGetValue(id, out var h)) continue;
                 result.Add(new Project { Id = S(h, "id"), Slug = S(h, "slug"), Title = S(h, "title"), Description = S(h, "description"),
                     IconUrl = S(h, "icon_url"), Downloads = Convert.ToInt64(h.ContainsKey("downloads") ? h["downloads"] : 0) });
             }
