@@ -126,8 +126,8 @@ namespace Keepsake.Launcher {
                 var resp = we.Response as HttpWebResponse;
                 // Timeouts and lookup failures carry no response, so only a 404 gets the shorter
                 // message.
-                bool firstRun = resp != null && resp.StatusCode == HttpStatusCode.NotFound;
-                if (log != null) log(firstRun
+                bool notFound = resp != null && resp.StatusCode == HttpStatusCode.NotFound;
+                if (log != null) log(notFound
                     ? "Using the launcher's built-in settings."
                     : "mcserver.example could not be reached; using the launcher's built-in settings.");
             } catch (Exception) {
