@@ -45,8 +45,8 @@ namespace Keepsake.Launcher {
             { "complementary", "complementary-reimagined" }, { "bsl", "bsl-shaders" }
         };
         public string ClientUrl = "https://mcserver.example/client/keepsake-client-0.10.1.jar";
-        public string ClientSha1 = "36af00f9d3e20ffd89b49ae905d48f54975db785";
-        public string ClientVersion = "0.10.1";
+        public string ClientSha1 = BuildInfo.ClientSha1;
+        public string ClientVersion = BuildInfo.ClientVersion;
         public string StoreUrl = "https://mcserver.example/store";
         public string DiscordUrl = "https://discord.gg/example-invite";
         public string GuideUrl = "https://mcserver.example/client";
