@@ -282,7 +282,6 @@ namespace Keepsake.Launcher
             // One id per Minecraft version, so each run overwrites the same copy.
             var id = "sellavan-" + minecraft;
             obj["id"] = id;
-            Dictionary<string, object> args;
             object argsObj;
             // A missing or non-object "arguments" is replaced with an empty one.
             if (!obj.TryGetValue("arguments", out argsObj) || !(argsObj is Dictionary<string, object>))
@@ -290,7 +289,7 @@ namespace Keepsake.Launcher
                 argsObj = new Dictionary<string, object>();
                 obj["arguments"] = argsObj;
             }
-            args = (Dictionary<string, object>)argsObj;
+            var args = (Dictionary<string, object>)argsObj;
             object gameObj;
             // Fabric's own game arguments are kept, and the join flags are appended after them.
             var game = args.TryGetValue("game", out gameObj) && gameObj is ArrayList ? (ArrayList)gameObj : new ArrayList();
