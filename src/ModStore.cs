@@ -54,6 +54,12 @@ namespace Keepsake.Launcher
             return m.BlockReason(slugOrId);
         }
 
+        // The reason for the first blocked mod id inside a jar, or null when none is.
+        string BlockedInside(string jar)
+        {
+            return FabricMods.ReadJar(jar).Select(x => Blocked(x.Id)).FirstOrDefault(r => r != null);
+        }
+
         public List<Project> Search(string query, int limit)
         {
             // Each inner list is one condition that any of its entries may satisfy, and every list
@@ -204,14 +210,10 @@ namespace Keepsake.Launcher
                     log("Downloading " + name + "...");
                     string dest = Path.Combine(staging, name);
                     Net.Download(S(file, "url"), dest, S((Dictionary<string, object>)file["hashes"], "sha1"));
-                    var fresh = FabricMods.ReadJar(dest);
                     // A permitted project can still ship a blocked mod id, so every mod inside the
                     // downloaded jar is checked.
-                    foreach (var mod in fresh)
-                    {
-                        string refused = Blocked(mod.Id);
-                        if (refused != null) { result.Problems.Add(refused); return result; }
-                    }
+                    refusal = BlockedInside(dest);
+                    if (refusal != null) { result.Problems.Add(refusal); return result; }
                     foreach (var dep in ((System.Collections.ArrayList)version["dependencies"]).OfType<Dictionary<string, object>>())
                     {
                         string type = S(dep, "dependency_type");
@@ -267,11 +269,8 @@ namespace Keepsake.Launcher
                 Net.Download(mod.UpdateUrl, dest, mod.UpdateSha1);
                 // As in Install, a new build can ship a blocked mod id, so every mod inside it is
                 // checked.
-                foreach (var fresh in FabricMods.ReadJar(dest))
-                {
-                    string refused = Blocked(fresh.Id);
-                    if (refused != null) { result.Problems.Add(refused); return result; }
-                }
+                string refused = BlockedInside(dest);
+                if (refused != null) { result.Problems.Add(refused); return result; }
                 var after = FabricMods.ReadFolder(ModsDir, null);
                 after.RemoveAll(x => x.File.Equals(mod.File, StringComparison.OrdinalIgnoreCase));
                 after.AddRange(FabricMods.ReadFolder(staging, null));
